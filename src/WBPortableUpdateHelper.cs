@@ -36,7 +36,7 @@ namespace WBPortableUpdateV1 {
     private int parentWait = 120;
     private int readyWait = 90;
 
-    private static void Require(bool condition, string code) {
+    internal static void Require(bool condition, string code) {
       if (!condition) throw new UpdateFailure(code);
     }
 
@@ -254,5 +254,100 @@ namespace WBPortableUpdateV1 {
         using (Transaction transaction = new Transaction()) return transaction.Run(options);
       } catch { Console.Error.WriteLine("WB_UPDATE_FAILED phase=arguments code=ARGUMENTS_INVALID rollback=not-needed"); return 1; }
     }
+  }
+
+  internal sealed class UpdateFailure : Exception {
+    public UpdateFailure(string code) : base(code) { }
+  }
+
+  /// <summary>
+  /// Takes one standard JSON object and nothing else. JavaScriptSerializer alone would let
+  /// comments, single quotes, unquoted names, trailing commas, repeated names and trailing text
+  /// through, so the text is checked first and only then deserialized with the given serializer.
+  /// </summary>
+  internal static class StrictJson {
+    private static readonly Regex Literal = new Regex(@"\G(?:true|false|null|-?(?:0|[1-9][0-9]*)(?:\.[0-9]+)?(?:[eE][+-]?[0-9]+)?)");
+
+    public static Dictionary<string, object> Parse(string text, JavaScriptSerializer json) {
+      int index = Space(text, 0); Transaction.Require(index < text.Length && text[index] == '{', "JSON_OBJECT_REQUIRED");
+      Transaction.Require(Space(text, Value(text, index, json.RecursionLimit)) == text.Length, "JSON_INVALID");
+      return json.Deserialize<Dictionary<string, object>>(text);
+    }
+
+    private static int Space(string text, int index) { while (index < text.Length && " \t\r\n".IndexOf(text[index]) >= 0) index++; return index; }
+    private static char At(string text, int index) { Transaction.Require(index < text.Length, "JSON_INVALID"); return text[index]; }
+
+    /// <summary>
+    /// Returns the index just past the value at index. Every value counts one level against the
+    /// serializer's RecursionLimit, as in the serializer itself, so deep nesting fails here first.
+    /// </summary>
+    private static int Value(string text, int index, int depth) {
+      Transaction.Require(depth > 0, "JSON_INVALID"); char first = At(text, index);
+      if (first == '"') { string ignored; return Quoted(text, index, out ignored); }
+      if (first != '{' && first != '[') { Match literal = Literal.Match(text, index); Transaction.Require(literal.Success, "JSON_INVALID"); return index + literal.Length; }
+      char close = first == '{' ? '}' : ']'; HashSet<string> names = new HashSet<string>(StringComparer.Ordinal);
+      index = Space(text, index + 1); if (At(text, index) == close) return index + 1;
+      while (true) {
+        if (first == '{') { string name; Transaction.Require(At(text, index) == '"', "JSON_INVALID"); index = Space(text, Quoted(text, index, out name)); Transaction.Require(names.Add(name), "JSON_NAME_REPEATED"); Transaction.Require(At(text, index) == ':', "JSON_INVALID"); index = Space(text, index + 1); }
+        index = Space(text, Value(text, index, depth - 1)); char next = At(text, index); if (next == close) return index + 1;
+        Transaction.Require(next == ',', "JSON_INVALID"); index = Space(text, index + 1);
+      }
+    }
+
+    // Names are compared decoded, so "a" and "\u0061" count as the same name.
+    private static int Quoted(string text, int index, out string value) {
+      StringBuilder builder = new StringBuilder();
+      for (index++; ; index++) {
+        char current = At(text, index); if (current == '"') { value = builder.ToString(); return index + 1; }
+        Transaction.Require(current >= ' ', "JSON_INVALID"); if (current != '\\') { builder.Append(current); continue; }
+        char escape = At(text, ++index); int simple = "\"\\/bfnrt".IndexOf(escape);
+        if (simple >= 0) { builder.Append("\"\\/\b\f\n\r\t"[simple]); continue; }
+        Transaction.Require(escape == 'u' && index + 4 < text.Length && Regex.IsMatch(text.Substring(index + 1, 4), @"\A[0-9A-Fa-f]{4}\z"), "JSON_INVALID"); builder.Append((char)Convert.ToInt32(text.Substring(index + 1, 4), 16)); index += 4;
+      }
+    }
+  }
+
+  internal static class Native {
+    private const uint FILE_READ_ATTRIBUTES = 0x80, FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
+    private const int FileRenameInfo = 3, FileDispositionInfo = 4;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern SafeFileHandle CreateFileW(string name, uint access, FileShare share, IntPtr security, FileMode creation, uint flags, IntPtr template);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool SetFileInformationByHandle(SafeFileHandle file, int informationClass, byte[] information, int size);
+
+    internal static SafeFileHandle Open(string path, uint access, FileShare share, uint flags) { SafeFileHandle handle = CreateFileW(path, access, share, IntPtr.Zero, FileMode.Open, flags, IntPtr.Zero); if (handle.IsInvalid) { int error = Marshal.GetLastWin32Error(); handle.Dispose(); throw new Win32Exception(error); } return handle; }
+    // Without FILE_SHARE_DELETE nobody can rename, move or delete the directory while it is held.
+    internal static IDisposable LockDirectory(string directory) { return Open(directory, FILE_READ_ATTRIBUTES, FileShare.Read | FileShare.Write, FILE_FLAG_BACKUP_SEMANTICS); }
+    // FILE_RENAME_INFO: ReplaceIfExists, left false, padded to a pointer, RootDirectory, FileNameLength in bytes, then the name.
+    internal static void Rename(SafeFileHandle file, string path) { byte[] name = Encoding.Unicode.GetBytes(path + "\0"); byte[] information = new byte[IntPtr.Size * 2 + 8 + name.Length]; BitConverter.GetBytes(name.Length - 2).CopyTo(information, IntPtr.Size * 2); name.CopyTo(information, IntPtr.Size * 2 + 4); SetInformation(file, FileRenameInfo, information); }
+    // FILE_DISPOSITION_INFO with DeleteFile set: the file goes when its last handle closes.
+    internal static void Delete(SafeFileHandle file) { SetInformation(file, FileDispositionInfo, new byte[] { 1 }); }
+    private static void SetInformation(SafeFileHandle file, int informationClass, byte[] information) { if (!SetFileInformationByHandle(file, informationClass, information, information.Length)) throw new Win32Exception(Marshal.GetLastWin32Error()); }
+    // Every character is compared whatever came before, so the time does not tell where two tokens differ.
+    internal static bool EqualToken(string a, string b) { int difference = a.Length ^ b.Length; for (int index = 0; index < Math.Min(a.Length, b.Length); index++) difference |= a[index] ^ b[index]; return difference == 0; }
+  }
+
+  /// <summary>
+  /// One file held open for reading and shared for reading only, so no other process can write,
+  /// rename or delete it while it is held; mutable adds DELETE access so this same handle can
+  /// rename and delete it. Path follows the file through RenameTo.
+  /// </summary>
+  internal sealed class Snapshot : IDisposable {
+    private const uint GENERIC_READ = 0x80000000, DELETE = 0x00010000;
+    private readonly SafeFileHandle handle;
+    // The stream owns the handle and closes it on Dispose, which may run twice.
+    private readonly FileStream stream;
+
+    public Snapshot(string path, bool mutable) { handle = Native.Open(path, GENERIC_READ | (mutable ? DELETE : 0), FileShare.Read, 0); stream = new FileStream(handle, FileAccess.Read, 1, false); Path = path; }
+    public string Path { get; private set; }
+    public string Sha256() { stream.Position = 0; using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
+    public string ReadUtf8(int maximum) {
+      Transaction.Require(stream.Length <= maximum, "FILE_TOO_LARGE"); MemoryStream copy = new MemoryStream(); stream.Position = 0; stream.CopyTo(copy);
+      try { return new UTF8Encoding(false, true).GetString(copy.ToArray()); } catch (DecoderFallbackException) { throw new UpdateFailure("UTF8_INVALID"); }
+    }
+    public void RenameTo(string path) { Native.Rename(handle, path); Path = path; }
+    public void DeleteHeldFile() { Native.Delete(handle); }
+    public void Dispose() { stream.Dispose(); }
   }
 }
