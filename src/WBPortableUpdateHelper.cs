@@ -59,7 +59,7 @@ namespace WBPortableUpdateV1 {
     /// Requires exactly the named keys with ordinal matching, so an extra, missing or case-variant
     /// key fails.
     /// </summary>
-    private static void Fields(Dictionary<string, object> value, params string[] names) { Require(value.Count == names.Length && Array.TrueForAll(names, delegate(string name) { return Array.Exists(new List<string>(value.Keys).ToArray(), delegate(string key) { return key == name; }); }), "JSON_FIELDS_INVALID"); }
+    private static void Fields(Dictionary<string, object> value, params string[] names) { Require(value.Count == names.Length && Array.TrueForAll(names, delegate(string name) { return new List<string>(value.Keys).Exists(delegate(string key) { return key == name; }); }), "JSON_FIELDS_INVALID"); }
     private static bool Hex(string value, int length) { return value.Length == length && Regex.IsMatch(value, @"\A[a-f0-9]+\z"); }
 
     private static string Canonical(string value) {
