@@ -137,8 +137,7 @@ namespace WBPortableUpdateV1 {
     private bool Ready() {
       if (!File.Exists(ready)) return false;
       Require(inner != null, "READY_WITHOUT_STARTED");
-      Dictionary<string, object> value;
-      using (Snapshot file = Published(ready)) { value = Read(file, 4 * 1024);
+      using (Snapshot file = Published(ready)) { Dictionary<string, object> value = Read(file, 4 * 1024);
         Fields(value, "schemaVersion", "runId", "token", "targetPath", "targetSha256", "processId", "processStartTimeUtcTicks", "ready");
         Require(Schema(value) && Text(value, "runId") == runId && Native.EqualToken(Text(value, "token"), token) && value["ready"] is bool && (bool)value["ready"] && Text(value, "targetSha256") == nextSha && Same(Canonical(Text(value, "targetPath")), target), "READY_INVALID");
         // Pid and start ticks must match the bound process and it must still be alive, so a
@@ -192,7 +191,7 @@ namespace WBPortableUpdateV1 {
     }
 
     private void Execute() {
-      phase = "await-parent-exit"; var boundMessage = Signal(); boundMessage["helperPid"] = Process.GetCurrentProcess().Id; WriteJson(bound, boundMessage, false); DateTime deadline = DateTime.UtcNow.AddSeconds(parentWait);
+      phase = "await-parent-exit"; Dictionary<string, object> boundMessage = Signal(); boundMessage["helperPid"] = Process.GetCurrentProcess().Id; WriteJson(bound, boundMessage, false); DateTime deadline = DateTime.UtcNow.AddSeconds(parentWait);
       while (!parent.WaitForExit(200)) { CurrentPlan(); Require(DateTime.UtcNow < deadline, "PARENT_EXIT_TIMEOUT"); }
       CurrentPlan(); phase = "replace"; oldFile = OriginalAfterExit(); Require(oldFile.Sha256() == currentSha, "OLD_SHA_MISMATCH");
       Require(nextFile.Sha256() == nextSha, "NEW_SHA_CHANGED"); CurrentPlan(); Dictionary<string, object> receiptMessage = Signal(); receiptMessage["targetPath"] = target; receiptMessage["targetSha256"] = nextSha; receiptMessage["readyPath"] = ready; receiptMessage["targetVersion"] = targetVersion;
